@@ -1,0 +1,157 @@
+/* A stand-in for the Windows API on Linux: the kernel32.dll and PowrProf.dll members that
+ * src/EnvironmentGuard.cs declares, and only those, each doing its work with Linux means.
+ * src/App.config maps both DLL names to this library under Mono. A process handle is a pidfd,
+ * and the system's suspend and resume events are the signals SIGUSR1 and SIGUSR2. A member
+ * that fails leaves the Windows error code in errno, which Mono hands on as the last error. */
+#define _GNU_SOURCE
+#include <errno.h>
+#include <fcntl.h>
+#include <poll.h>
+#include <pthread.h>
+#include <signal.h>
+#include <stdint.h>
+#include <string.h>
+#include <sys/syscall.h>
+#include <time.h>
+#include <unistd.h>
+
+typedef int BOOL;
+typedef void *HANDLE;
+
+#define ERROR_INVALID_HANDLE 6
+#define ERROR_INVALID_PARAMETER 87
+#define WAIT_TIMEOUT 0x102
+#define WAIT_FAILED 0xffffffffu
+
+/* This library's handles are the slots of one table, numbered from HANDLE_BASE so that they
+ * never meet a file descriptor. */
+enum kind { FREE, PROCESS };
+struct handle { enum kind kind; pid_t pid; int fd; };
+#define HANDLE_BASE 0x40000
+#define HANDLE_COUNT 256
+static struct handle handles[HANDLE_COUNT];
+static pthread_mutex_t table = PTHREAD_MUTEX_INITIALIZER;
+
+static BOOL fail(int code) { errno = code; return 0; }
+
+static HANDLE new_handle(enum kind kind, pid_t pid, int fd)
+{
+    pthread_mutex_lock(&table);
+    for (int i = 0; i < HANDLE_COUNT; i++)
+        if (handles[i].kind == FREE) {
+            handles[i] = (struct handle){ kind, pid, fd };
+            pthread_mutex_unlock(&table);
+            return (HANDLE)(intptr_t)(HANDLE_BASE + i);
+        }
+    pthread_mutex_unlock(&table);
+    close(fd);
+    errno = ERROR_INVALID_PARAMETER;
+    return NULL;
+}
+
+/* The slot behind a handle of that kind, or NULL with errno set to "invalid handle". */
+static struct handle *slot(HANDLE value, enum kind kind)
+{
+    intptr_t i = (intptr_t)value - HANDLE_BASE;
+    if (i < 0 || i >= HANDLE_COUNT || handles[i].kind == FREE
+        || (kind != FREE && handles[i].kind != kind)) {
+        errno = ERROR_INVALID_HANDLE;
+        return NULL;
+    }
+    return &handles[i];
+}
+
+static uint64_t milliseconds(clockid_t clock)
+{
+    struct timespec now;
+    clock_gettime(clock, &now);
+    return (uint64_t)now.tv_sec * 1000 + (uint64_t)now.tv_nsec / 1000000;
+}
+
+/* Like Windows' tick count, the boot-time clock is monotonic and goes on during a suspend. */
+uint64_t GetTickCount64(void) { return milliseconds(CLOCK_BOOTTIME); }
+
+HANDLE OpenProcess(uint32_t access, BOOL inherit, int pid)
+{
+    int fd = pid > 0 ? (int)syscall(SYS_pidfd_open, pid, 0) : -1;
+    if (fd < 0) { errno = errno == EPERM ? 5 : ERROR_INVALID_PARAMETER; return NULL; }
+    return new_handle(PROCESS, pid, fd);
+}
+
+/* A pidfd becomes readable once its process has exited, a zombie included. */
+uint32_t WaitForSingleObject(HANDLE handle, uint32_t ms)
+{
+    struct handle *process = slot(handle, PROCESS);
+    if (!process) return WAIT_FAILED;
+    uint64_t end = milliseconds(CLOCK_MONOTONIC) + ms;
+    for (;;) {
+        uint64_t now = milliseconds(CLOCK_MONOTONIC);
+        int wait = ms == 0xffffffffu ? -1 : now >= end ? 0 : (int)(end - now);
+        struct pollfd event = { process->fd, POLLIN, 0 };
+        int ready = poll(&event, 1, wait);
+        if (ready > 0) return 0;
+        if (ready == 0) return WAIT_TIMEOUT;
+        if (errno != EINTR) return WAIT_FAILED;
+    }
+}
+
+BOOL CloseHandle(HANDLE handle)
+{
+    pthread_mutex_lock(&table);
+    struct handle *closed = slot(handle, FREE);
+    if (closed) { close(closed->fd); closed->kind = FREE; }
+    pthread_mutex_unlock(&table);
+    return closed != NULL || fail(ERROR_INVALID_HANDLE);
+}
+
+/* PowrProf: the callback hears of a suspend (4) on SIGUSR1 and of a resume (18) on SIGUSR2. It
+ * runs on a thread of this library's, which the signal handler wakes through a pipe, because a
+ * signal handler must not run managed code. */
+typedef uint32_t (*power_callback)(void *context, uint32_t type, void *setting);
+struct power_parameters { power_callback callback; void *context; };
+static struct power_parameters recipient;
+static int power_pipe[2] = { -1, -1 };
+
+static void on_power_signal(int signal)
+{
+    int saved = errno;
+    char type = signal == SIGUSR1 ? 4 : 18;
+    if (write(power_pipe[1], &type, 1) < 0) { }
+    errno = saved;
+}
+
+static void *power_events(void *unused)
+{
+    char type;
+    ssize_t got;
+    while ((got = read(power_pipe[0], &type, 1)) == 1 || (got < 0 && errno == EINTR))
+        if (got == 1 && recipient.callback) recipient.callback(recipient.context, type, NULL);
+    return NULL;
+}
+
+uint32_t PowerRegisterSuspendResumeNotification(uint32_t flags,
+    struct power_parameters *parameters, HANDLE *registration)
+{
+    pthread_t thread;
+    if (flags != 2 || !parameters || power_pipe[0] >= 0) return ERROR_INVALID_PARAMETER;
+    if (pipe2(power_pipe, O_CLOEXEC) != 0) return (uint32_t)errno;
+    recipient = *parameters;
+    struct sigaction action = { .sa_handler = on_power_signal, .sa_flags = SA_RESTART };
+    sigaction(SIGUSR1, &action, NULL);
+    sigaction(SIGUSR2, &action, NULL);
+    pthread_create(&thread, NULL, power_events, NULL);
+    pthread_detach(thread);
+    *registration = &recipient;
+    return 0;
+}
+
+uint32_t PowerUnregisterSuspendResumeNotification(HANDLE registration)
+{
+    if (registration != &recipient) return ERROR_INVALID_PARAMETER;
+    signal(SIGUSR1, SIG_IGN);
+    signal(SIGUSR2, SIG_IGN);
+    recipient.callback = NULL;
+    /* The thread ends at the pipe's end of file, so that it does not hold the runtime open. */
+    close(power_pipe[1]);
+    return 0;
+}
