@@ -10,6 +10,8 @@
 #include <pthread.h>
 #include <signal.h>
 #include <stdint.h>
+#include <stdio.h>
+#include <stdlib.h>
 #include <string.h>
 #include <sys/syscall.h>
 #include <time.h>
@@ -17,9 +19,11 @@
 
 typedef int BOOL;
 typedef void *HANDLE;
+typedef uint16_t WCHAR;
 
 #define ERROR_INVALID_HANDLE 6
 #define ERROR_INVALID_PARAMETER 87
+#define ERROR_INSUFFICIENT_BUFFER 122
 #define WAIT_TIMEOUT 0x102
 #define WAIT_FAILED 0xffffffffu
 
@@ -71,11 +75,89 @@ static uint64_t milliseconds(clockid_t clock)
 /* Like Windows' tick count, the boot-time clock is monotonic and goes on during a suspend. */
 uint64_t GetTickCount64(void) { return milliseconds(CLOCK_BOOTTIME); }
 
+/* Access 1 (terminate) is refused with "access denied" where the process may not be signalled. */
 HANDLE OpenProcess(uint32_t access, BOOL inherit, int pid)
 {
     int fd = pid > 0 ? (int)syscall(SYS_pidfd_open, pid, 0) : -1;
     if (fd < 0) { errno = errno == EPERM ? 5 : ERROR_INVALID_PARAMETER; return NULL; }
+    if ((access & 1) && kill(pid, 0) != 0 && errno == EPERM) { close(fd); errno = 5; return NULL; }
     return new_handle(PROCESS, pid, fd);
+}
+
+/* Fields of /proc/PID/stat: the state letter, the process group and the start time in clock
+ * ticks since boot. Returns 0, or -1 when the process is gone. */
+static int process_stat(pid_t pid, char *state, pid_t *group, unsigned long long *start)
+{
+    char path[64], text[1024];
+    snprintf(path, sizeof path, "/proc/%d/stat", (int)pid);
+    FILE *file = fopen(path, "re");
+    if (!file) return -1;
+    size_t length = fread(text, 1, sizeof text - 1, file);
+    fclose(file);
+    text[length] = 0;
+    char *fields = strrchr(text, ')');  /* the name before it may hold spaces and brackets */
+    int group_value;
+    if (!fields || sscanf(fields + 1, " %c %*d %d %*d %*d %*d %*u %*u %*u %*u %*u %*u %*u %*d %*d"
+            " %*d %*d %*d %*d %llu", state, &group_value, start) != 3)
+        return -1;
+    *group = group_value;
+    return 0;
+}
+
+/* created: the start time as a FILETIME, 100 ns units since 1601, from the boot time and the
+ * process's start; the other three are left zero. */
+BOOL GetProcessTimes(HANDLE handle, uint64_t *created, uint64_t *exited, uint64_t *kernel,
+    uint64_t *user)
+{
+    struct handle *process = slot(handle, PROCESS);
+    unsigned long long start, boot = 0;
+    char state, line[256];
+    pid_t group;
+    if (!process) return 0;
+    if (process_stat(process->pid, &state, &group, &start) != 0) return fail(ERROR_INVALID_PARAMETER);
+    FILE *file = fopen("/proc/stat", "re");
+    while (file && fgets(line, sizeof line, file) && sscanf(line, "btime %llu", &boot) != 1) { }
+    if (file) fclose(file);
+    long hertz = sysconf(_SC_CLK_TCK);
+    *created = 116444736000000000ULL + boot * 10000000ULL
+        + start / hertz * 10000000ULL + start % hertz * 10000000ULL / hertz;
+    *exited = *kernel = *user = 0;
+    return 1;
+}
+
+/* The path of the process's executable, as UTF-16; length is in characters, both ways. */
+BOOL QueryFullProcessImageNameW(HANDLE handle, uint32_t flags, WCHAR *name, uint32_t *length)
+{
+    struct handle *process = slot(handle, PROCESS);
+    char path[64], image[4096];
+    if (!process) return 0;
+    snprintf(path, sizeof path, "/proc/%d/exe", (int)process->pid);
+    ssize_t size = readlink(path, image, sizeof image - 1);
+    if (size < 0) return fail(errno == EACCES ? 5 : ERROR_INVALID_PARAMETER);
+    uint32_t count = 0;
+    for (ssize_t i = 0; i < size; ) {
+        uint32_t code = (unsigned char)image[i++];
+        int more = code >= 0xf0 ? 3 : code >= 0xe0 ? 2 : code >= 0xc0 ? 1 : 0;
+        code &= more ? 0x3f >> more : 0x7f;
+        while (more-- && i < size) code = code << 6 | ((unsigned char)image[i++] & 0x3f);
+        if (count + (code > 0xffff ? 2 : 1) >= *length) return fail(ERROR_INSUFFICIENT_BUFFER);
+        if (code > 0xffff) {
+            name[count++] = (WCHAR)(0xd800 + ((code - 0x10000) >> 10));
+            code = 0xdc00 + (code & 0x3ff);
+        }
+        name[count++] = (WCHAR)code;
+    }
+    name[count] = 0;
+    *length = count;
+    return 1;
+}
+
+BOOL TerminateProcess(HANDLE handle, uint32_t code)
+{
+    struct handle *process = slot(handle, PROCESS);
+    if (!process) return 0;
+    if (syscall(SYS_pidfd_send_signal, process->fd, SIGKILL, NULL, 0) == 0) return 1;
+    return fail(errno == EPERM ? 5 : ERROR_INVALID_PARAMETER);
 }
 
 /* A pidfd becomes readable once its process has exited, a zombie included. */
