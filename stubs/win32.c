@@ -1,11 +1,13 @@
 /* A stand-in for the Windows API on Linux: the kernel32.dll and PowrProf.dll members that
  * src/EnvironmentGuard.cs declares, and only those, each doing its work with Linux means.
  * src/App.config maps both DLL names to this library under Mono. A process handle is a pidfd,
- * and the system's suspend and resume events are the signals SIGUSR1 and SIGUSR2. A member
+ * a Job is a set of process groups, and the system's suspend and resume events are the signals
+ * SIGUSR1 and SIGUSR2. A member
  * that fails leaves the Windows error code in errno, which Mono hands on as the last error. */
 #define _GNU_SOURCE
 #include <errno.h>
 #include <fcntl.h>
+#include <dirent.h>
 #include <poll.h>
 #include <pthread.h>
 #include <signal.h>
@@ -29,8 +31,17 @@ typedef uint16_t WCHAR;
 
 /* This library's handles are the slots of one table, numbered from HANDLE_BASE so that they
  * never meet a file descriptor. */
-enum kind { FREE, PROCESS };
-struct handle { enum kind kind; pid_t pid; int fd; };
+enum kind { FREE, PROCESS, JOB };
+#define JOB_GROUPS 16
+struct handle {
+    enum kind kind;
+    pid_t pid;                 /* process: its pid */
+    int fd;                    /* process: its pidfd */
+    uint32_t limits;           /* Job: the limit flags */
+    int groups;                /* Job: the process groups it holds */
+    pid_t group[JOB_GROUPS];
+};
+#define KILL_ON_JOB_CLOSE 0x2000
 #define HANDLE_BASE 0x40000
 #define HANDLE_COUNT 256
 static struct handle handles[HANDLE_COUNT];
@@ -43,12 +54,12 @@ static HANDLE new_handle(enum kind kind, pid_t pid, int fd)
     pthread_mutex_lock(&table);
     for (int i = 0; i < HANDLE_COUNT; i++)
         if (handles[i].kind == FREE) {
-            handles[i] = (struct handle){ kind, pid, fd };
+            handles[i] = (struct handle){ .kind = kind, .pid = pid, .fd = fd };
             pthread_mutex_unlock(&table);
             return (HANDLE)(intptr_t)(HANDLE_BASE + i);
         }
     pthread_mutex_unlock(&table);
-    close(fd);
+    if (fd >= 0) close(fd);
     errno = ERROR_INVALID_PARAMETER;
     return NULL;
 }
@@ -177,13 +188,79 @@ uint32_t WaitForSingleObject(HANDLE handle, uint32_t ms)
     }
 }
 
+static void terminate_job(struct handle *job)
+{
+    for (int i = 0; i < job->groups; i++) kill(-job->group[i], SIGKILL);
+}
+
 BOOL CloseHandle(HANDLE handle)
 {
     pthread_mutex_lock(&table);
     struct handle *closed = slot(handle, FREE);
-    if (closed) { close(closed->fd); closed->kind = FREE; }
+    if (closed && closed->kind == JOB && (closed->limits & KILL_ON_JOB_CLOSE)) terminate_job(closed);
+    if (closed && closed->fd >= 0) close(closed->fd);
+    if (closed) closed->kind = FREE;
     pthread_mutex_unlock(&table);
     return closed != NULL || fail(ERROR_INVALID_HANDLE);
+}
+
+/* Jobs: each holds the process groups of the processes assigned to it, and so every process
+ * that those start. */
+HANDLE CreateJobObjectW(void *attributes, const WCHAR *name)
+{
+    if (name) { errno = ERROR_INVALID_PARAMETER; return NULL; }
+    return new_handle(JOB, 0, -1);
+}
+
+/* Class 9, the extended limits: the flags are kept (kill-on-job-close among them). */
+BOOL SetInformationJobObject(HANDLE handle, int class, const uint8_t *limits, uint32_t size)
+{
+    struct handle *job = slot(handle, JOB);
+    if (!job) return 0;
+    if (class != 9 || size < 20) return fail(ERROR_INVALID_PARAMETER);
+    memcpy(&job->limits, limits + 16, sizeof job->limits);
+    return 1;
+}
+
+/* The Job's live processes: those of its groups that are not zombies. */
+static uint32_t job_processes(struct handle *job)
+{
+    uint32_t count = 0;
+    DIR *proc = opendir("/proc");
+    struct dirent *entry;
+    while (job->groups && proc && (entry = readdir(proc))) {
+        pid_t pid = atoi(entry->d_name), group;
+        unsigned long long start;
+        char state;
+        if (pid <= 0 || process_stat(pid, &state, &group, &start) != 0 || state == 'Z') continue;
+        for (int i = 0; i < job->groups; i++) if (job->group[i] == group) { count++; break; }
+    }
+    if (proc) closedir(proc);
+    return count;
+}
+
+/* Class 1, the basic accounting: the processes it holds now, in TotalProcesses and
+ * ActiveProcesses; the times and counts besides are left zero. */
+struct job_accounting { int64_t times[4]; uint32_t faults, total, active, terminated; };
+
+BOOL QueryInformationJobObject(HANDLE handle, int class, struct job_accounting *data,
+    uint32_t size, uint32_t *returned)
+{
+    struct handle *job = slot(handle, JOB);
+    if (!job) return 0;
+    if (class != 1 || size < sizeof *data) return fail(ERROR_INVALID_PARAMETER);
+    memset(data, 0, sizeof *data);
+    data->total = data->active = job_processes(job);
+    if (returned) *returned = sizeof *data;
+    return 1;
+}
+
+BOOL TerminateJobObject(HANDLE handle, uint32_t code)
+{
+    struct handle *job = slot(handle, JOB);
+    if (!job) return 0;
+    terminate_job(job);
+    return 1;
 }
 
 /* PowrProf: the callback hears of a suspend (4) on SIGUSR1 and of a resume (18) on SIGUSR2. It
