@@ -31,12 +31,12 @@ typedef uint16_t WCHAR;
 
 /* This library's handles are the slots of one table, numbered from HANDLE_BASE so that they
  * never meet a file descriptor. */
-enum kind { FREE, PROCESS, JOB };
+enum kind { FREE, PROCESS, THREAD, JOB };
 #define JOB_GROUPS 16
 struct handle {
     enum kind kind;
     pid_t pid;                 /* process: its pid */
-    int fd;                    /* process: its pidfd */
+    int fd;                    /* process: its pidfd; thread: the pipe that lets it run */
     uint32_t limits;           /* Job: the limit flags */
     int groups;                /* Job: the process groups it holds */
     pid_t group[JOB_GROUPS];
@@ -204,6 +204,122 @@ BOOL CloseHandle(HANDLE handle)
     return closed != NULL || fail(ERROR_INVALID_HANDLE);
 }
 
+/* A thread handle is the first thread of a process created suspended, which waits before its
+ * exec until this writes into its pipe. */
+uint32_t ResumeThread(HANDLE handle)
+{
+    struct handle *thread = slot(handle, THREAD);
+    if (!thread) return 0xffffffffu;
+    if (thread->fd < 0) return 0;
+    if (write(thread->fd, "", 1) != 1) { errno = ERROR_INVALID_HANDLE; return 0xffffffffu; }
+    close(thread->fd);
+    thread->fd = -1;
+    return 1;
+}
+
+/* Windows' strings are UTF-16; the result is UTF-8, from malloc. */
+static char *narrow(const WCHAR *text)
+{
+    size_t length = 0;
+    while (text[length]) length++;
+    char *result = malloc(length * 3 + 1), *out = result;
+    for (size_t i = 0; i < length; i++) {
+        uint32_t code = text[i];
+        if (code >= 0xd800 && code < 0xdc00 && text[i + 1] >= 0xdc00 && text[i + 1] < 0xe000)
+            code = 0x10000 + ((code - 0xd800) << 10) + (text[++i] - 0xdc00);
+        if (code < 0x80) *out++ = (char)code;
+        else {
+            int more = code < 0x800 ? 1 : code < 0x10000 ? 2 : 3;
+            *out++ = (char)((0xf00 >> more) | (code >> (6 * more)));
+            while (more--) *out++ = (char)(0x80 | ((code >> (6 * more)) & 0x3f));
+        }
+    }
+    *out = 0;
+    return result;
+}
+
+/* Splits a command line by Windows' rules, the inverse of the program's Quote: 2n backslashes
+ * before a quote stand for n and the quote opens or closes a quoted part, 2n+1 for n and a
+ * literal quote; other backslashes are literal. The strings are written into out, which has room
+ * for the line; the array comes from malloc. */
+static char **split_command(const char *line, char *out)
+{
+    char **argv = calloc(strlen(line) / 2 + 2, sizeof *argv);
+    int count = 0;
+    for (const char *p = line;;) {
+        while (*p == ' ' || *p == '\t') p++;
+        if (!*p) break;
+        argv[count++] = out;
+        for (int quoted = 0; *p && (quoted || (*p != ' ' && *p != '\t'));) {
+            size_t slashes = strspn(p, "\\");
+            if (p[slashes] == '"') {
+                memset(out, '\\', slashes / 2);
+                out += slashes / 2;
+                if (slashes % 2) *out++ = '"'; else quoted = !quoted;
+                p += slashes + 1;
+            } else if (slashes) {
+                memcpy(out, p, slashes);
+                out += slashes;
+                p += slashes;
+            } else *out++ = *p++;
+        }
+        *out++ = 0;
+    }
+    return argv;
+}
+
+struct startup_info {
+    uint32_t size;
+    WCHAR *reserved, *desktop, *title;
+    uint32_t x, y, width, height, columns, rows, fill, flags;
+    uint16_t show, reserved_size;
+    void *reserved_bytes;
+    HANDLE input, output, error;
+};
+struct startup_info_ex { struct startup_info startup; void *attributes; };
+struct process_info { HANDLE process, thread; uint32_t pid, tid; };
+#define CREATE_SUSPENDED 4
+
+/* Runs name in its own process group, with its standard handles on /dev/null, in the folder
+ * cwd and with this process's environment (the program passes no block of its own); it gets
+ * no other descriptor of this process's. */
+BOOL CreateProcessW(const WCHAR *name, const WCHAR *command, void *process_attributes,
+    void *thread_attributes, BOOL inherit, uint32_t flags, void *environment, const WCHAR *cwd,
+    struct startup_info_ex *startup, struct process_info *info)
+{
+    extern char **environ;
+    char *path = narrow(name), *folder = cwd ? narrow(cwd) : NULL, *line = narrow(command);
+    char *arguments = malloc(strlen(line) + 1), **argv = split_command(line, arguments);
+    int go[2] = { -1, -1 }, null = open("/dev/null", O_RDWR | O_CLOEXEC);
+    pid_t pid = -1;
+    if (access(path, X_OK) != 0) errno = errno == ENOENT ? 2 : 5;
+    else if (null < 0 || ((flags & CREATE_SUSPENDED) && pipe2(go, O_CLOEXEC) != 0))
+        errno = ERROR_INVALID_PARAMETER;
+    else if ((pid = fork()) == 0) {
+        char ready;
+        setpgid(0, 0);
+        for (int fd = 0; fd < 3; fd++) dup2(null, fd);
+        syscall(SYS_close_range, 3, ~0u, 4 /* CLOSE_RANGE_CLOEXEC */);
+        if (folder && chdir(folder) != 0) _exit(127);
+        if (go[0] >= 0 && (close(go[1]) != 0 || read(go[0], &ready, 1) != 1)) _exit(127);
+        execve(path, argv, environ);
+        _exit(127);
+    } else if (pid > 0) {
+        setpgid(pid, pid);
+        info->pid = info->tid = (uint32_t)pid;
+        info->process = new_handle(PROCESS, pid, (int)syscall(SYS_pidfd_open, pid, 0));
+        info->thread = new_handle(THREAD, pid, go[1]);
+        go[1] = -1;
+    } else errno = ERROR_INVALID_PARAMETER;
+    int saved = errno;
+    if (null >= 0) close(null);
+    if (go[0] >= 0) close(go[0]);
+    if (go[1] >= 0) close(go[1]);
+    free(path); free(folder); free(line); free(arguments); free(argv);
+    errno = saved;
+    return pid > 0;
+}
+
 /* Jobs: each holds the process groups of the processes assigned to it, and so every process
  * that those start. */
 HANDLE CreateJobObjectW(void *attributes, const WCHAR *name)
@@ -253,6 +369,18 @@ BOOL QueryInformationJobObject(HANDLE handle, int class, struct job_accounting *
     data->total = data->active = job_processes(job);
     if (returned) *returned = sizeof *data;
     return 1;
+}
+
+/* The process leads its own process group, so the group holds it and all that it starts. */
+BOOL AssignProcessToJobObject(HANDLE job_handle, HANDLE process_handle)
+{
+    pthread_mutex_lock(&table);
+    struct handle *job = slot(job_handle, JOB), *process = slot(process_handle, PROCESS);
+    BOOL done = job && process && job->groups < JOB_GROUPS;
+    if (done) job->group[job->groups++] = getpgid(process->pid);
+    else if (job && process) errno = ERROR_INVALID_PARAMETER;
+    pthread_mutex_unlock(&table);
+    return done;
 }
 
 BOOL TerminateJobObject(HANDLE handle, uint32_t code)
