@@ -8,6 +8,7 @@
 #include <errno.h>
 #include <fcntl.h>
 #include <dirent.h>
+#include <dlfcn.h>
 #include <poll.h>
 #include <pthread.h>
 #include <signal.h>
@@ -30,7 +31,7 @@ typedef uint16_t WCHAR;
 #define WAIT_FAILED 0xffffffffu
 
 /* This library's handles are the slots of one table, numbered from HANDLE_BASE so that they
- * never meet a file descriptor. */
+ * never meet a file descriptor: a pipe's handle is the fd that Mono's runtime opened for it. */
 enum kind { FREE, PROCESS, THREAD, JOB };
 #define JOB_GROUPS 16
 struct handle {
@@ -188,6 +189,47 @@ uint32_t WaitForSingleObject(HANDLE handle, uint32_t ms)
     }
 }
 
+/* Pipes are made and closed by Mono's own System.IO.MonoIO, reached through the embedding API
+ * that the mono executable exports, because Mono's FileStream takes only handles that its runtime
+ * opened and lists, and it must stop listing one that is closed. */
+static BOOL mono_io(const char *method, int count, void **arguments)
+{
+    void *(*corlib)(void) = dlsym(RTLD_DEFAULT, "mono_get_corlib");
+    void *(*class_named)(void *, const char *, const char *) = dlsym(RTLD_DEFAULT, "mono_class_from_name");
+    void *(*method_named)(void *, const char *, int) = dlsym(RTLD_DEFAULT, "mono_class_get_method_from_name");
+    void *(*invoke)(void *, void *, void **, void **) = dlsym(RTLD_DEFAULT, "mono_runtime_invoke");
+    void *(*unbox)(void *) = dlsym(RTLD_DEFAULT, "mono_object_unbox");
+    void *found = corlib && class_named && method_named && invoke && unbox
+        ? method_named(class_named(corlib(), "System.IO", "MonoIO"), method, count) : NULL;
+    void *exception = NULL, *result = found ? invoke(found, NULL, arguments, &exception) : NULL;
+    if (!result || exception) return fail(ERROR_INVALID_PARAMETER);
+    int32_t error = *(int32_t *)arguments[count - 1];
+    return *(uint8_t *)unbox(result) || fail(error ? error : ERROR_INVALID_PARAMETER);
+}
+
+/* Flag 1, inherit: an fd that is not inherited is closed on exec. */
+BOOL SetHandleInformation(HANDLE handle, uint32_t mask, uint32_t flags)
+{
+    int fd = (int)(intptr_t)handle, now = fcntl(fd, F_GETFD);
+    if (now < 0 || (intptr_t)handle >= HANDLE_BASE) return fail(ERROR_INVALID_HANDLE);
+    if (mask & 1) now = (flags & 1) ? now & ~FD_CLOEXEC : now | FD_CLOEXEC;
+    return fcntl(fd, F_SETFD, now) == 0 || fail(ERROR_INVALID_HANDLE);
+}
+
+struct security_attributes { uint32_t size; void *descriptor; BOOL inherit; };
+
+/* The ends are inheritable as the attributes say; CreateProcess passes on only those it is given. */
+BOOL CreatePipe(HANDLE *read_end, HANDLE *write_end, struct security_attributes *attributes,
+    uint32_t size)
+{
+    int32_t error = 0;
+    void *arguments[] = { read_end, write_end, &error };
+    if (!mono_io("CreatePipe", 3, arguments)) return 0;
+    SetHandleInformation(*read_end, 1, attributes && attributes->inherit);
+    SetHandleInformation(*write_end, 1, attributes && attributes->inherit);
+    return 1;
+}
+
 static void terminate_job(struct handle *job)
 {
     for (int i = 0; i < job->groups; i++) kill(-job->group[i], SIGKILL);
@@ -195,6 +237,11 @@ static void terminate_job(struct handle *job)
 
 BOOL CloseHandle(HANDLE handle)
 {
+    if ((intptr_t)handle >= 0 && (intptr_t)handle < HANDLE_BASE) {
+        int32_t error = 0;
+        void *arguments[] = { &handle, &error };
+        return mono_io("Close", 2, arguments);
+    }
     pthread_mutex_lock(&table);
     struct handle *closed = slot(handle, FREE);
     if (closed && closed->kind == JOB && (closed->limits & KILL_ON_JOB_CLOSE)) terminate_job(closed);
@@ -279,10 +326,41 @@ struct startup_info {
 struct startup_info_ex { struct startup_info startup; void *attributes; };
 struct process_info { HANDLE process, thread; uint32_t pid, tid; };
 #define CREATE_SUSPENDED 4
+#define EXTENDED_STARTUPINFO_PRESENT 0x80000
+
+/* A thread attribute list holds one attribute, the handle list (0x20002): the handles that a
+ * child inherits. */
+#define HANDLE_LIST_ATTRIBUTE 0x20002
+#define LISTED_HANDLES 4
+struct attribute_list { size_t count; intptr_t handle[LISTED_HANDLES]; };
+
+BOOL InitializeProcThreadAttributeList(struct attribute_list *list, int count, int flags,
+    size_t *size)
+{
+    if (!list || *size < sizeof *list) { *size = sizeof *list; return fail(ERROR_INSUFFICIENT_BUFFER); }
+    if (count != 1 || flags) return fail(ERROR_INVALID_PARAMETER);
+    list->count = 0;
+    return 1;
+}
+
+BOOL UpdateProcThreadAttribute(struct attribute_list *list, uint32_t flags, uintptr_t attribute,
+    const intptr_t *value, size_t size, void *previous, size_t *returned)
+{
+    if (attribute != HANDLE_LIST_ATTRIBUTE || size % sizeof *value
+        || size / sizeof *value > LISTED_HANDLES)
+        return fail(ERROR_INVALID_PARAMETER);
+    memcpy(list->handle, value, size);
+    list->count = size / sizeof *value;
+    return 1;
+}
+
+void DeleteProcThreadAttributeList(struct attribute_list *list) { list->count = 0; }
 
 /* Runs name in its own process group, with its standard handles on /dev/null, in the folder
- * cwd and with this process's environment (the program passes no block of its own); it gets
- * no other descriptor of this process's. */
+ * cwd and with this process's environment (the program passes no block of its own). It gets no
+ * other descriptor of this process's, but for the handles of an inherited handle list: those
+ * keep their numbers and, in the list's order, are also fds 3 and 4, where Chromium on Linux
+ * reads and writes its --remote-debugging-pipe. */
 BOOL CreateProcessW(const WCHAR *name, const WCHAR *command, void *process_attributes,
     void *thread_attributes, BOOL inherit, uint32_t flags, void *environment, const WCHAR *cwd,
     struct startup_info_ex *startup, struct process_info *info)
@@ -291,6 +369,9 @@ BOOL CreateProcessW(const WCHAR *name, const WCHAR *command, void *process_attri
     char *path = narrow(name), *folder = cwd ? narrow(cwd) : NULL, *line = narrow(command);
     char *arguments = malloc(strlen(line) + 1), **argv = split_command(line, arguments);
     int go[2] = { -1, -1 }, null = open("/dev/null", O_RDWR | O_CLOEXEC);
+    struct attribute_list *list = inherit && (flags & EXTENDED_STARTUPINFO_PRESENT)
+        ? startup->attributes : NULL;
+    size_t passed = list ? list->count : 0;
     pid_t pid = -1;
     if (access(path, X_OK) != 0) errno = errno == ENOENT ? 2 : 5;
     else if (null < 0 || ((flags & CREATE_SUSPENDED) && pipe2(go, O_CLOEXEC) != 0))
@@ -300,6 +381,12 @@ BOOL CreateProcessW(const WCHAR *name, const WCHAR *command, void *process_attri
         setpgid(0, 0);
         for (int fd = 0; fd < 3; fd++) dup2(null, fd);
         syscall(SYS_close_range, 3, ~0u, 4 /* CLOSE_RANGE_CLOEXEC */);
+        int copy[LISTED_HANDLES];
+        for (size_t i = 0; i < passed; i++) copy[i] = fcntl((int)list->handle[i], F_DUPFD_CLOEXEC, 5);
+        for (size_t i = 0; i < passed; i++) {
+            if (i < 2) dup2(copy[i], 3 + (int)i);
+            if (list->handle[i] > 4) dup2(copy[i], (int)list->handle[i]);
+        }
         if (folder && chdir(folder) != 0) _exit(127);
         if (go[0] >= 0 && (close(go[1]) != 0 || read(go[0], &ready, 1) != 1)) _exit(127);
         execve(path, argv, environ);

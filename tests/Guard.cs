@@ -91,9 +91,12 @@ sealed class Guard : IDisposable
         return (code, guard.lines.ToArray());
     }
 
+    // Closing the control pipe stops the guard and its Job, as a parent's exit would; a guard
+    // that does not exit then is killed.
     public void Dispose()
     {
-        try { Process.Kill(true); } catch (InvalidOperationException) { }
+        try { Process.StandardInput.Close(); } catch (IOException) { }
+        if (!Process.WaitForExit(5000)) Process.Kill(true);
         Process.WaitForExit();
         Process.Dispose();
     }
