@@ -2,8 +2,8 @@
  * src/EnvironmentGuard.cs declares, and only those, each doing its work with Linux means.
  * src/App.config maps both DLL names to this library under Mono. A process handle is a pidfd,
  * a Job is a set of process groups, and the system's suspend and resume events are the signals
- * SIGUSR1 and SIGUSR2. A member
- * that fails leaves the Windows error code in errno, which Mono hands on as the last error. */
+ * SIGUSR1 and SIGUSR2. A member that fails leaves the Windows error code in errno, which Mono
+ * hands on as the last error. */
 #define _GNU_SOURCE
 #include <errno.h>
 #include <fcntl.h>
@@ -237,7 +237,7 @@ static void terminate_job(struct handle *job)
 
 BOOL CloseHandle(HANDLE handle)
 {
-    if ((intptr_t)handle >= 0 && (intptr_t)handle < HANDLE_BASE) {
+    if ((intptr_t)handle > 0 && (intptr_t)handle < HANDLE_BASE) {
         int32_t error = 0;
         void *arguments[] = { &handle, &error };
         return mono_io("Close", 2, arguments);

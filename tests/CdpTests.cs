@@ -11,12 +11,7 @@ public class CdpTests : IDisposable
     readonly string folder = Directory.CreateTempSubdirectory("guard-").FullName;
     readonly string browser;
 
-    public CdpTests()
-    {
-        browser = Path.Combine(folder, "browser");
-        File.WriteAllText(browser, "#!/bin/sh\nprintf '%s\\n' \"$@\" > \"$0.args\"\ncat <&3 >&4\n");
-        File.SetUnixFileMode(browser, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-    }
+    public CdpTests() { browser = LaunchTests.Script(folder, "printf '%s\\n' \"$@\" > \"$0.args\"\ncat <&3 >&4"); }
 
     public void Dispose() { Directory.Delete(folder, true); }
 

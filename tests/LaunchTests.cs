@@ -11,7 +11,10 @@ public class LaunchTests : IDisposable
 
     public void Dispose() { Directory.Delete(folder, true); }
 
-    string Script(string body)
+    string Script(string body) { return Script(folder, body); }
+
+    // An executable shell script named browser, in the given folder.
+    internal static string Script(string folder, string body)
     {
         string path = Path.Combine(folder, "browser");
         File.WriteAllText(path, "#!/bin/sh\n" + body + "\n");
