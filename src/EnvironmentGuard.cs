@@ -126,6 +126,7 @@ internal static class EnvironmentGuard
     private static int upstreamPort;
     private static FileStream cdpInput, cdpOutput;
     private static NamedPipeClientStream cdpData;
+    private static Task cdpWrites = Task.FromResult(0);
     /// <summary>
     /// The 64-bit tick count does not wrap, so deadlines can be compared directly.
     /// </summary>
@@ -467,10 +468,16 @@ internal static class EnvironmentGuard
             {
                 // The parent cannot override the proxy, turn off the sandbox, or, when the pipe
                 // channel is in use, pick its own debugging endpoint; the proxy flags are appended
-                // after this loop.
-                if (!(raw is string) || ((string)raw).StartsWith("--proxy-", StringComparison.OrdinalIgnoreCase)
-                    || ((string)raw).StartsWith("--no-sandbox", StringComparison.OrdinalIgnoreCase)
-                    || (cdpPipe && ((string)raw).StartsWith("--remote-debugging-", StringComparison.OrdinalIgnoreCase)))
+                // after this loop. A switch may also start with "-" or, on Windows, "/", so its
+                // name is compared after "--"; "--" alone, after which the proxy flags would be no
+                // switches, and --no-proxy-server, which overrides them, are refused too.
+                string name = raw as string;
+                if (name != null && name.Length > 1 && (name[0] == '-' || name[0] == '/'))
+                    name = "--" + name.Substring(name.StartsWith("--", StringComparison.Ordinal) ? 2 : 1);
+                if (name == null || name == "--" || name.StartsWith("--proxy-", StringComparison.OrdinalIgnoreCase)
+                    || name.StartsWith("--no-proxy-server", StringComparison.OrdinalIgnoreCase)
+                    || name.StartsWith("--no-sandbox", StringComparison.OrdinalIgnoreCase)
+                    || (cdpPipe && name.StartsWith("--remote-debugging-", StringComparison.OrdinalIgnoreCase)))
                     throw new InvalidDataException("argument");
                 builder.Append(' ').Append(Quote((string)raw));
             }
@@ -825,11 +832,12 @@ internal static class EnvironmentGuard
                     id = Text(request, "id");
                     // Writes to the debugging pipe run off the read loop so a blocked pipe cannot
                     // stop other commands, stop included; replies may therefore arrive out of
-                    // order and are matched by id.
+                    // order and are matched by id. Each write follows the one before it, so the
+                    // chunks of a message reach the pipe whole and in order.
                     if (Text(request, "command") == "cdp-write")
                     {
                         string writeId = id;
-                        Task ignored = Task.Run(() =>
+                        cdpWrites = cdpWrites.ContinueWith(previous =>
                         {
                             try
                             {
@@ -841,7 +849,6 @@ internal static class EnvironmentGuard
                                 Emit(new { id = writeId, ok = false, error = "CDP_WRITE_FAILED" });
                             }
                         });
-                        GC.KeepAlive(ignored);
                         continue;
                     }
                     object value = Dispatch(request);

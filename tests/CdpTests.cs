@@ -40,6 +40,10 @@ public class CdpTests : IDisposable
         Assert.Equal(first.Length, session.Guard.Result("cdp-write", Write(first)).GetProperty("length").GetInt32());
         Assert.Equal(second.Length, session.Guard.Result("cdp-write", Write(second)).GetProperty("length").GetInt32());
         Assert.Equal(first + second, Encoding.UTF8.GetString(session.Read(first.Length + second.Length)));
+        // Chunks of one message sent back to back reach the browser whole and in order.
+        var chunks = Enumerable.Range(0, 64).Select(i => i.ToString("D4") + new string('x', 32000)).ToArray();
+        foreach (string chunk in chunks) session.Guard.Send("cdp-write", Write(chunk));
+        Assert.Equal(string.Concat(chunks), Encoding.UTF8.GetString(session.Read(chunks.Sum(c => c.Length))));
         Assert.Equal("CDP_WRITE_FAILED", session.Guard.Call("cdp-write", Write(new string('x', 32 * 1024 + 1))).GetProperty("error").GetString());
         Process.Start("kill", "-TERM -- -" + pid).WaitForExit();
         session.Guard.Next("cdp-closed");

@@ -65,8 +65,10 @@ public class LaunchTests : IDisposable
         session.Init(Script("sleep 300"));
         session.Guard.Refused("cannot-launch", "launch", new { arguments = new string[0] });
         session.Grant();
-        session.Guard.Refused("argument", "launch", new { arguments = new[] { "--No-Sandbox" } });
-        session.Guard.Refused("argument", "launch", new { arguments = new[] { "--proxy-server=direct://" } });
+        // Also in the browser's other switch styles, and what turns the appended proxy off.
+        foreach (string argument in new[] { "--No-Sandbox", "--proxy-server=direct://", "-no-sandbox",
+            "/proxy-pac-url=file:///x", "--no-proxy-server", "--" })
+            session.Guard.Refused("argument", "launch", new { arguments = new[] { argument } });
         Assert.False(session.Guard.Result("status").GetProperty("launched").GetBoolean());
     }
 
