@@ -424,7 +424,7 @@ internal static class EnvironmentGuard
             tickets.Remove(ticket);
             long requestedSequence = Number(message, "sequence");
             long remaining = Number(message, "remainingMs");
-            if (remaining <= 0 || remaining > 300000 || requestedSequence <= 0)
+            if (remaining <= 0 || remaining > LeaseMaximum || requestedSequence <= 0)
                 throw new InvalidDataException("invalid-grant");
             // Once a sequence is set, every later grant must carry the same value; a different one
             // is rejected rather than adopted.
@@ -648,7 +648,7 @@ internal static class EnvironmentGuard
             if (phase != "running")
             {
                 long idle = Now() - lastProgress;
-                if (idle >= 300000) { Stop("no-progress"); return; }
+                if (idle >= StallFailure) { Stop("no-progress"); return; }
                 if (idle >= StallWarning && !warned)
                 {
                     warned = true;
