@@ -271,8 +271,7 @@ internal static class EnvironmentGuard
                 sockets.Add(client);
             }
             // Each bridge runs unawaited; its own finally block removes its sockets from the set.
-            Task ignored = Bridge(client);
-            GC.KeepAlive(ignored);
+            _ = Bridge(client);
         }
     }
 
@@ -385,8 +384,7 @@ internal static class EnvironmentGuard
             listener.Start();
             initialized = true;
             lastProgress = Now();
-            Task ignoredAccept = Accept();
-            GC.KeepAlive(ignoredAccept);
+            _ = Accept();
             return new { port = ((IPEndPoint)listener.LocalEndpoint).Port };
         }
         if (!initialized) throw new InvalidOperationException("not-initialized");
@@ -521,7 +519,7 @@ internal static class EnvironmentGuard
                 // two pipe ends listed here.
                 const int ProcThreadAttributeHandleList = 0x00020002;
                 if (!UpdateProcThreadAttribute(
-                    startup.Attributes, 0, new UIntPtr((uint)ProcThreadAttributeHandleList),
+                    startup.Attributes, 0, new UIntPtr(ProcThreadAttributeHandleList),
                     handleList, new UIntPtr((uint)(IntPtr.Size * 2)),
                     IntPtr.Zero, IntPtr.Zero))
                     throw WinError("restrict-inheritance");
@@ -576,7 +574,7 @@ internal static class EnvironmentGuard
                     TerminateJobObject(job, 18000); throw WinError("resume-browser");
                 }
                 launched = true;
-                if (cdpPipe) Task.Run(new Action(ReadCdp));
+                if (cdpPipe) Task.Run(ReadCdp);
                 return new { pid = process.Pid };
             }
             finally
@@ -836,17 +834,16 @@ internal static class EnvironmentGuard
                     // chunks of a message reach the pipe whole and in order.
                     if (Text(request, "command") == "cdp-write")
                     {
-                        string writeId = id;
                         cdpWrites = cdpWrites.ContinueWith(previous =>
                         {
                             try
                             {
                                 object result = Dispatch(request);
-                                Emit(new { id = writeId, ok = true, result = result });
+                                Emit(new { id = id, ok = true, result = result });
                             }
                             catch
                             {
-                                Emit(new { id = writeId, ok = false, error = "CDP_WRITE_FAILED" });
+                                Emit(new { id = id, ok = false, error = "CDP_WRITE_FAILED" });
                             }
                         });
                         continue;
