@@ -23,7 +23,11 @@ internal static class EnvironmentGuard
     [StructLayout(LayoutKind.Sequential)]
     private struct FileTime { public uint Low, High; }
     [StructLayout(LayoutKind.Sequential)]
-    private struct IoCounters { public ulong A, B, C, D, E, F; }
+    private struct IoCounters
+    {
+        public ulong ReadOperations, WriteOperations, OtherOperations;
+        public ulong ReadBytes, WriteBytes, OtherBytes;
+    }
 
     [StructLayout(LayoutKind.Sequential)]
     private struct BasicLimits
